@@ -6,7 +6,7 @@ using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using System.Timers;
-using Elgeesoft.CustomConfiguration.AssemblyMetadata;
+using static Torridex.CustomConfiguration.AssemblyMetadata;
 using DrameMex.MadLink.Client.Infrastructure;
 using DrameMex.MadLink.Client.Infrastructure.Services;
 using DrameMex.MadLink.Client.Infrastructure.SupportingTypes;

@@ -343,7 +343,7 @@ namespace MadLinkDataUpdater
                 {
                     message = $"The database or disk is full. You may need to compact the database or free up disk space.{Environment.NewLine}{Environment.NewLine}{sqlException.Message}";
                 }
-                else if (sqlException.ResultCode == System.Data.SQLite.SQLiteErrorCode.IOErr)
+                else if (sqlException.ResultCode == System.Data.SQLite.SQLiteErrorCode.IoErr)
                 {
                     message = $"The database encountered an I/O error. You may need to recreate the database.{Environment.NewLine}{Environment.NewLine}{sqlException.Message}";
                 }
@@ -842,7 +842,7 @@ namespace MadLinkDataUpdater
             return true;
         }
 
-        private void Installer_LaunchInstallerCompleted(Object? sender, UpdateEventArgs e)
+        private void Installer_LaunchInstallerCompleted(Object? sender, DrameMex.ProgramUpdater.UpdateEventArgs e)
         {
             Exit(false);
         }

@@ -93,7 +93,7 @@ namespace MadLinkDataUpdater
             grid.CreateTextBoxColumn("EventText", "Message").AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
 
             // The index is kept for CellFormatting.
-            _stackTraceColumnIndex = grid.CreateTextBoxColumn("StackTrace", "Error Detail", columnWidth: 160).Index;
+            _stackTraceColumnIndex = grid.CreateTextBoxColumn("StackTrace", "Error Detail", width: 160).Index;
 
             // This runs after every column exists, so all widths are scaled.
             grid.ScaleGridColumnsToCurrentDpi();
