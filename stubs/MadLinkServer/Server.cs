@@ -1,0 +1,63 @@
+// A stand-in for the maker's servers, which can't be had: the hosts of the four services, all on
+// one localhost port.
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.Xml.Linq;
+using DrameMex.Answer.Logging.Submission;
+using DrameMex.MadLink.Core.Interfaces;
+
+namespace MadLinkServer
+{
+    public class Server : IDisposable
+    {
+        private readonly List<ServiceHost> _hosts = new List<ServiceHost>();
+
+        public Server(string dataFilePath, int port)
+        {
+            Data = XDocument.Load(dataFilePath).Root;
+            BaseAddress = new Uri($"http://localhost:{port}/");
+        }
+
+        public Uri BaseAddress { get; }
+
+        /// <summary>
+        /// The data file's root element; the services read it and keep what clients save in
+        /// memory.
+        /// </summary>
+        public XElement Data { get; }
+
+        public void Dispose()
+        {
+            foreach (var host in _hosts)
+            {
+                try
+                {
+                    host.Close();
+                }
+                catch
+                {
+                    host.Abort();
+                }
+            }
+        }
+
+        public void Start()
+        {
+            AddHost<IProgramUpdateService>(new ProgramUpdateService(this), "ProgramUpdateService");
+            AddHost<ILogSubmissionService>(new LogSubmissionService(this), "LogSubmissionService");
+            AddHost<IDataUpdaterService>(new DataUpdaterService(this), "DataUpdaterService");
+            AddHost<IMadLinkService>(new MadLinkService(this), "MadLinkService");
+        }
+
+        private void AddHost<TContract>(object service, string name)
+        {
+            var host = new ServiceHost(service);
+            host.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
+            host.AddServiceEndpoint(typeof(TContract), new BasicHttpBinding { MaxReceivedMessageSize = 64 * 1024 * 1024 }, new Uri(BaseAddress, name));
+            host.Open();
+            _hosts.Add(host);
+        }
+    }
+}
