@@ -22,6 +22,14 @@ namespace MadLinkServer
 
         public Uri BaseAddress { get; }
 
+        public DataUpdaterService DataUpdaterService { get; private set; }
+
+        public LogSubmissionService LogSubmissionService { get; private set; }
+
+        public MadLinkService MadLinkService { get; private set; }
+
+        public ProgramUpdateService ProgramUpdateService { get; private set; }
+
         /// <summary>
         /// The data file's root element; the services read it and keep what clients save in
         /// memory.
@@ -45,10 +53,10 @@ namespace MadLinkServer
 
         public void Start()
         {
-            AddHost<IProgramUpdateService>(new ProgramUpdateService(this), "ProgramUpdateService");
-            AddHost<ILogSubmissionService>(new LogSubmissionService(this), "LogSubmissionService");
-            AddHost<IDataUpdaterService>(new DataUpdaterService(this), "DataUpdaterService");
-            AddHost<IMadLinkService>(new MadLinkService(this), "MadLinkService");
+            AddHost<IProgramUpdateService>(ProgramUpdateService = new ProgramUpdateService(this), "ProgramUpdateService");
+            AddHost<ILogSubmissionService>(LogSubmissionService = new LogSubmissionService(this), "LogSubmissionService");
+            AddHost<IDataUpdaterService>(DataUpdaterService = new DataUpdaterService(this), "DataUpdaterService");
+            AddHost<IMadLinkService>(MadLinkService = new MadLinkService(this), "MadLinkService");
         }
 
         private void AddHost<TContract>(object service, string name)

@@ -33,7 +33,7 @@ namespace MadLinkDataUpdater.Tests
             PointEndpointsAt(_server.BaseAddress);
         }
 
-        public XElement Data => _server.Data;
+        public MadLinkServer.Server Server => _server;
 
         public void Dispose()
         {
