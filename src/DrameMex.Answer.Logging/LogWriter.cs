@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.Tracing;
+using DrameMex.Answer.Logging.Client.Data;
 
 namespace DrameMex.Answer.Logging
 {
@@ -16,6 +17,12 @@ namespace DrameMex.Answer.Logging
         }
 
         public static LogWriter Default { get; private set; }
+
+        /// <summary>
+        /// Why the last event could not be stored in the log database; null once one is stored.
+        /// LogEventSubmitter reports it as DatabaseWriteFailed.
+        /// </summary>
+        public Exception DatabaseWriteException { get; private set; }
 
         /// <summary>
         /// Events less severe than this level are not kept.
@@ -44,6 +51,23 @@ namespace DrameMex.Answer.Logging
                 MachineId = machineId,
                 StackTrace = exception?.ToString()
             };
+
+            try
+            {
+                using (var context = new LoggingContext(ConnectionStringCreator.CreateConnectionStringFromDatabasePath(LogFilePath)))
+                {
+                    context.InsertLogEvent(logEvent);
+                }
+
+                DatabaseWriteException = null;
+            }
+            catch (Exception ex)
+            {
+                // The program logs from everywhere, so a database that can't be written must not
+                // break the caller: the failure is kept for the submitter to report.
+                DatabaseWriteException = ex;
+            }
+
             return logEvent;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Diagnostics.Tracing;
 using System.IO;
 using DrameMex.Answer.Logging;
@@ -17,6 +18,14 @@ namespace DrameMex.MadLink.Client.Infrastructure.SupportingTypes
 
         public Logger()
             : base(GetDefaultLogFilePath())
+        {
+        }
+
+        /// <summary>
+        /// A logger on another log database; the tests give each one its own.
+        /// </summary>
+        internal Logger(string logFilePath)
+            : base(logFilePath)
         {
         }
 
@@ -56,10 +65,38 @@ namespace DrameMex.MadLink.Client.Infrastructure.SupportingTypes
                 return;
             }
 
+            if (_eventSource != null)
+            {
+                WriteEventLogEntry(logEvent);
+            }
+
             CollectEventInfoCallback?.Invoke(logEvent);
             if (exception != null)
             {
                 CollectExceptionCallback?.Invoke(eventText, exception, eventLevel);
+            }
+        }
+
+        private void WriteEventLogEntry(LogEvent logEvent)
+        {
+            var entryType = logEvent.EventLevel switch
+            {
+                EventLevel.Critical or EventLevel.Error => EventLogEntryType.Error,
+                EventLevel.Warning => EventLogEntryType.Warning,
+                _ => EventLogEntryType.Information
+            };
+            var message = logEvent.StackTrace == null
+                ? logEvent.EventText
+                : $"{logEvent.EventText}{Environment.NewLine}{Environment.NewLine}{logEvent.StackTrace}";
+            try
+            {
+                using var eventLog = new EventLog(_eventLogName) { Source = _eventSource };
+                eventLog.WriteEntry(message, entryType);
+            }
+            catch (Exception)
+            {
+                // The event is in the log database already; a missing source or a full event log
+                // must not break the caller.
             }
         }
 
