@@ -61,8 +61,7 @@ namespace MadLinkDataUpdater.Tests
 
             Assert.Equal("Imported order: 1 (order.csv)", _events.Single(e => e.StartsWith("Imported order:")));
             var order = Assert.Single(server.Server.MadLinkService.Orders);
-            Assert.Equal(42, order.AccountNumber);
-            Assert.Equal(new[] { "12345:2", "67890:1" }, order.Lines.Select(l => l.ItemNumber + ":" + l.Quantity));
+            Assert.Equal("42: 12345x2 67890x1", order.AccountNumber + ":" + string.Concat(order.Lines.Select(l => $" {l.ItemNumber}x{l.Quantity}")));
             Assert.Equal(new[] { Path.Combine(_folder, "Imported", "1_order.csv") }, Directory.GetFiles(_folder, "*", SearchOption.AllDirectories));
         }
 
@@ -79,11 +78,9 @@ namespace MadLinkDataUpdater.Tests
             importer.LoadImportConfigurations();
             WaitFor(() => _exceptions.Count == 3);
 
-            var messages = _exceptions.Select(e => Assert.IsType<InvalidImportException>(e).Message).ToList();
-            Assert.Contains(messages, m => m.StartsWith(Path.Combine(_folder, "quantity.csv") + ", line 2:"));
-            Assert.Contains(messages, m => m.StartsWith(Path.Combine(_folder, "item.csv") + ", line 1:"));
-            Assert.Contains(messages, m => m.StartsWith(Path.Combine(_folder, "empty.csv") + ":"));
-            Assert.Equal(3, Directory.GetFiles(_folder, "*", SearchOption.AllDirectories).Length);
+            var messages = _exceptions.Select(e => Assert.IsType<InvalidImportException>(e).Message.Replace(_folder + Path.DirectorySeparatorChar, "")).OrderBy(m => m).ToList();
+            Assert.Equal(new[] { "empty.csv:", "item.csv, line 1:", "quantity.csv, line 2:" }, messages.Select(m => m.Substring(0, m.IndexOf(':') + 1)));
+            Assert.Equal(3, Directory.GetFiles(_folder).Length);
             Assert.Empty(server.Server.MadLinkService.Orders);
         }
 
