@@ -33,8 +33,10 @@ namespace DrameMex.MadLink.Client.Infrastructure.SupportingTypes
 
         public void RunActionCallback()
         {
-            LastRunTime = DateTime.Now;
+            // Set when the callback ends, so the callback still sees the time of the run before.
+            var startTime = DateTime.Now;
             ActionCallback?.Invoke();
+            LastRunTime = startTime;
         }
     }
 }

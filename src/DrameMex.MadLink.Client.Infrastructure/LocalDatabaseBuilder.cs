@@ -16,7 +16,18 @@ namespace DrameMex.MadLink.Client.Infrastructure
         private static readonly string[] TableDefinitions =
         {
             "\"User\" (UserId INTEGER PRIMARY KEY, LoginEmailAddress TEXT NOT NULL, PasswordHash TEXT, UserItemGroup TEXT, LastLogonDate DATETIME)",
-            "DownloadLog (TableName TEXT NOT NULL, AccountNumber INTEGER, UserItemGroup TEXT, DateChanged DATETIME)"
+            "DownloadLog (TableName TEXT NOT NULL, AccountNumber INTEGER, UserItemGroup TEXT, DateChanged DATETIME)",
+            "Item (ItemId INTEGER PRIMARY KEY, Description TEXT, DrugFamilyId INTEGER)",
+            "ScanCode (ScanCode TEXT PRIMARY KEY, ItemId INTEGER)",
+            "ItemSearch (ItemId INTEGER PRIMARY KEY, SearchText TEXT)",
+            "DrugFamily (DrugFamilyId INTEGER PRIMARY KEY, Name TEXT)",
+            "DrugFamilyRestriction (DrugFamilyId INTEGER, Restriction TEXT)",
+            "Cost (AccountNumber INTEGER NOT NULL, ItemId INTEGER NOT NULL, UnitCost NUMERIC, PRIMARY KEY (AccountNumber, ItemId))",
+            "HistoryPurchaseSummary (AccountNumber INTEGER NOT NULL, ItemId INTEGER, Quantity INTEGER, LastPurchaseDate DATETIME)",
+            "UserItem (UserItemGroup TEXT NOT NULL, ItemId INTEGER)",
+            "AccountQuantityOnHand (AccountNumber INTEGER NOT NULL, ItemId INTEGER, Quantity INTEGER)",
+            "ItemQuantityOnHand (ItemId INTEGER PRIMARY KEY, Quantity INTEGER)",
+            "WeCareSearchItem (ItemId INTEGER PRIMARY KEY, Description TEXT)"
         };
 
         private readonly string _connectionStringName;
