@@ -81,7 +81,8 @@ namespace MadLinkDataUpdater.Tests
             logger.WriteEvent("disabled", new InvalidOperationException("broken"));
 
             Assert.Equal(new[] { "warning", "error" }, kept);
-            var stored = SelectUnsent(logger);
+            // The default log database is shared with other tests' loggers.
+            var stored = SelectUnsent(logger).Where(e => e.MachineId == logger.MachineId).ToList();
             Assert.Equal(new[] { "warning", "error" }, stored.Select(e => e.EventText));
             Assert.Equal(EventLevel.Error, stored[1].EventLevel);
             Assert.Contains("broken", stored[1].StackTrace);
