@@ -74,12 +74,10 @@ namespace MadLinkDataUpdater.Tests
         public MadLinkUpdater Updater { get; }
 
         /// <summary>
-        /// Help > Check Program Status. Mono's WCF calls made under this thread's Windows Forms
-        /// context can stall until they time out, so it is cleared first.
+        /// Help > Check Program Status.
         /// </summary>
         public void CheckStatus()
         {
-            SynchronizationContext.SetSynchronizationContext(null);
             GetField<MainForm>("_mainForm").CheckStatusCallback();
         }
 
