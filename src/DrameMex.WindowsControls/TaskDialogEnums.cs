@@ -2,6 +2,10 @@ namespace DrameMex.WindowsControls
 {
     public enum TaskDialogCommonButtons
     {
+        /// <summary>
+        /// No common button given: the dialog shows an OK button.
+        /// </summary>
+        None,
         YesNo,
         YesNoCancel
     }
@@ -26,6 +30,7 @@ namespace DrameMex.WindowsControls
     {
         Cancel,
         No,
+        Ok,
         Yes
     }
 }
