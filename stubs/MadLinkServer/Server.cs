@@ -13,6 +13,7 @@ namespace MadLinkServer
     public class Server : IDisposable
     {
         private readonly List<ServiceHost> _hosts = new List<ServiceHost>();
+        private UpdateFileServer _updateFileServer;
 
         public Server(string dataFilePath, int port)
         {
@@ -38,6 +39,7 @@ namespace MadLinkServer
 
         public void Dispose()
         {
+            _updateFileServer?.Dispose();
             foreach (var host in _hosts)
             {
                 try
@@ -57,6 +59,7 @@ namespace MadLinkServer
             AddHost<ILogSubmissionService>(LogSubmissionService = new LogSubmissionService(this), "LogSubmissionService");
             AddHost<IDataUpdaterService>(DataUpdaterService = new DataUpdaterService(this), "DataUpdaterService");
             AddHost<IMadLinkService>(MadLinkService = new MadLinkService(this), "MadLinkService");
+            _updateFileServer = new UpdateFileServer(this);
         }
 
         private void AddHost<TContract>(object service, string name)
