@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 
 namespace DrameMex.MadLink.Client.Infrastructure.SupportingTypes
 {
@@ -17,7 +20,7 @@ namespace DrameMex.MadLink.Client.Infrastructure.SupportingTypes
             }
 
             var result = new List<Process>();
-            foreach (var process in Process.GetProcessesByName(processName))
+            foreach (var process in GetProcessesByName(processName))
             {
                 if (process.SessionId == sessionId)
                 {
@@ -30,6 +33,50 @@ namespace DrameMex.MadLink.Client.Infrastructure.SupportingTypes
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Mono names another process that it runs "mono", not by its program, so elsewhere than
+        /// on Windows a process is also matched by the program on its command line.
+        /// </summary>
+        private static IEnumerable<Process> GetProcessesByName(string processName)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                return Process.GetProcessesByName(processName);
+            }
+
+            var result = new List<Process>();
+            foreach (var process in Process.GetProcesses())
+            {
+                if (GetProgramName(process) == processName)
+                {
+                    result.Add(process);
+                }
+                else
+                {
+                    process.Dispose();
+                }
+            }
+
+            return result;
+        }
+
+        private static string GetProgramName(Process process)
+        {
+            try
+            {
+                var arguments = File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0');
+                var program = arguments.Skip(1).FirstOrDefault(a => !a.StartsWith("-"));
+                return Path.GetFileName(arguments[0]).StartsWith("mono") && program != null
+                    ? Path.GetFileNameWithoutExtension(program)
+                    : process.ProcessName;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException)
+            {
+                // The process has exited meanwhile.
+                return null;
+            }
         }
     }
 }
