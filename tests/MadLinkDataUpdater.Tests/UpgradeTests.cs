@@ -49,9 +49,12 @@ namespace MadLinkDataUpdater.Tests
             // Mono builds AppSettings anew from the loaded section at each read: the section is changed.
             var configuration = (Configuration)Member(Member(typeof(ConfigurationManager), "configSystem"), "Configuration");
             configuration.AppSettings.Settings["SoftwareUpdateUrl"].Value = new Uri(server.Server.BaseAddress, "update/MadLinkDataUpdater.xml").ToString();
-            var logger = new Logger();
+            var logger = new Logger(Path.Combine(TestEnvironment.DataPath, Guid.NewGuid().ToString("N"), "Log.sqlite"));
             var form = new MainForm(logger);
             Assert.NotEqual(IntPtr.Zero, form.Handle);
+            // The form put its synchronization context on this thread, which Mono's WCF client
+            // may wait on while the call blocks it: a minute's timeout now and then.
+            SynchronizationContext.SetSynchronizationContext(null);
             var installer = new MadLinkDataUpdaterInstaller(form, logger);
             // The test runner's domain has no entry assembly; and no legacy uninstall from a test.
             Member(Member(installer, "_programUpdater"), "_assembly", typeof(Program).Assembly);
@@ -108,10 +111,12 @@ namespace MadLinkDataUpdater.Tests
             using (var server = new StandInServer(CreateData(true, typeof(Program).Assembly.GetName().Version.ToString())))
             using (var installer = CreateInstaller(server))
             {
-                installer.UpdateInterval = TimeSpan.FromMilliseconds(50);
+                installer.UpdateInterval = TimeSpan.FromMilliseconds(200);
                 installer.StartUpgradeTimer();
                 for (var i = 0; i < 100 && !LogTexts.Contains("Program is up to date."); i++, Thread.Sleep(20))
                 {
+                    // Stopped once the first check is under way, so that no later one outlives the test.
+                    if (LogTexts.Any()) installer.Dispose();
                     Application.DoEvents();
                 }
             }
