@@ -52,9 +52,6 @@ namespace MadLinkDataUpdater.Tests
             var logger = new Logger(Path.Combine(TestEnvironment.DataPath, Guid.NewGuid().ToString("N"), "Log.sqlite"));
             var form = new MainForm(logger);
             Assert.NotEqual(IntPtr.Zero, form.Handle);
-            // The form put its synchronization context on this thread, which Mono's WCF client
-            // may wait on while the call blocks it: a minute's timeout now and then.
-            SynchronizationContext.SetSynchronizationContext(null);
             var installer = new MadLinkDataUpdaterInstaller(form, logger);
             // The test runner's domain has no entry assembly; and no legacy uninstall from a test.
             Member(Member(installer, "_programUpdater"), "_assembly", typeof(Program).Assembly);
