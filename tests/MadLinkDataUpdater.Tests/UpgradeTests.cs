@@ -143,9 +143,10 @@ namespace MadLinkDataUpdater.Tests
             // So newinstall's Program.TryKillPreviousVersion finds the copy already running.
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var startInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MadLinkServer.exe"),
-                $"MadLinkServer.xml {((IPEndPoint)listener.LocalEndpoint).Port}") { UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+                $"MadLinkServer.xml {port}") { UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
             using (var child = Process.Start(startInfo))
             {
                 var found = false;
