@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -23,6 +24,23 @@ namespace DrameMex.WindowsControls
             column.DefaultCellStyle.Alignment = alignment;
             column.HeaderCell.Style.Alignment = alignment;
             grid.Columns.Add(column);
+
+            // Mono's grid matches DataPropertyName to a property only when the grid itself is
+            // bound, not when its BindingSource gets a list later: the grid is bound again once
+            // the list has the property.
+            if (grid.DataSource is BindingSource bindingSource)
+            {
+                bindingSource.ListChanged += (sender, e) =>
+                {
+                    if (e.ListChangedType == ListChangedType.Reset && !column.IsDataBound &&
+                        bindingSource.GetItemProperties(null).Find(dataPropertyName, false) != null)
+                    {
+                        grid.DataSource = null;
+                        grid.DataSource = bindingSource;
+                    }
+                };
+            }
+
             return column;
         }
 

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Diagnostics.Tracing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using DrameMex.Answer.Logging;
@@ -51,7 +52,7 @@ namespace MadLinkDataUpdater.Tests
                 form.Show();
                 logger.WriteEvent("Shown", EventLevel.Warning);
                 var grid = form.Controls.OfType<DataGridView>().Single();
-                var texts = grid.Rows.Cast<DataGridViewRow>().Select(r => ((LogEvent)r.DataBoundItem).EventText).ToList();
+                var texts = grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["EventText"].FormattedValue).ToList();
                 Assert.Equal(20, texts.Count);
                 Assert.Equal(new[] { "Shown", "Event 24", "Event 23" }, texts.Take(3));
                 Assert.DoesNotContain("Event 5", texts);
@@ -114,9 +115,20 @@ namespace MadLinkDataUpdater.Tests
             Assert.Equal(new[] { "Submitting 2 log events.", "Submitted 2 log events." }, messages);
             Assert.Equal(new[] { "first", "second" }, server.Server.LogSubmissionService.SubmittedEvents.Select(e => e.EventText));
             Assert.Empty(SelectUnsent(logger));
+            using (var form = new SubmissionHistoryForm(logger))
+            {
+                form.Show();
+                var grid = (DataGridView)form.Controls.Find("gridSubmissionHistory", true).Single();
+                for (var i = 0; i < 100 && grid.RowCount == 0; i++, Thread.Sleep(20))
+                {
+                    Application.DoEvents();
+                }
+
+                Assert.Equal("2", Assert.Single(grid.Rows.Cast<DataGridViewRow>()).Cells["SubmittedEventCount"].FormattedValue);
+            }
+
             using var context = OpenAsSubmissionHistoryFormDoes(logger);
             var history = Assert.Single(context.SubmissionHistory);
-            Assert.Equal(2, history.SubmittedEventCount);
             Assert.Equal(unsent[0].EventDateUtc, history.EarliestSubmittedEventDateUtc);
             Assert.Equal(unsent[1].EventDateUtc, history.LatestSubmittedEventDateUtc);
             Assert.Equal(DateTimeKind.Utc, history.SubmissionDateUtc.Kind);
