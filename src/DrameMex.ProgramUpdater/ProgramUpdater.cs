@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 
 namespace DrameMex.ProgramUpdater
@@ -17,6 +18,8 @@ namespace DrameMex.ProgramUpdater
     {
         private readonly Assembly _assembly;
         private readonly string _installerArguments;
+        private readonly SynchronizationContext _synchronizationContext = SynchronizationContext.Current;
+        private readonly Thread _thread = Thread.CurrentThread;
         private readonly string _updateUrl;
 
         public ProgramUpdater(string updateUrl, string installerArguments, Assembly assembly)
@@ -32,7 +35,9 @@ namespace DrameMex.ProgramUpdater
         public event EventHandler<UpdateEventArgs> LaunchInstallerCompleted;
 
         /// <summary>
-        /// When set, the events are raised on its thread if the caller is on another one.
+        /// When set, the events are raised on its thread if the caller is on another one; while it
+        /// has no window handle, through the synchronization context of the thread that created
+        /// the updater.
         /// </summary>
         public ISynchronizeInvoke SynchronizingObject { get; set; }
 
@@ -101,10 +106,14 @@ namespace DrameMex.ProgramUpdater
 
         private void Raise(Action raise)
         {
-            // A form without a window handle needs no invoke and can't take one.
             if (SynchronizingObject != null && SynchronizingObject.InvokeRequired)
             {
                 SynchronizingObject.Invoke(raise, null);
+            }
+            // A form without a window handle can't take an invoke.
+            else if (SynchronizingObject != null && _synchronizationContext != null && Thread.CurrentThread != _thread)
+            {
+                _synchronizationContext.Send(state => raise(), null);
             }
             else
             {

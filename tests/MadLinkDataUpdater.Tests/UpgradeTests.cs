@@ -44,14 +44,14 @@ namespace MadLinkDataUpdater.Tests
             return field?.GetValue(target) ?? type.GetProperty(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
-        private MadLinkDataUpdaterInstaller CreateInstaller(StandInServer server, EventHandler<UpdateEventArgs> launched = null)
+        private MadLinkDataUpdaterInstaller CreateInstaller(StandInServer server, EventHandler<UpdateEventArgs> launched = null, bool hasHandle = true)
         {
             // Mono builds AppSettings anew from the loaded section at each read: the section is changed.
             var configuration = (Configuration)Member(Member(typeof(ConfigurationManager), "configSystem"), "Configuration");
             configuration.AppSettings.Settings["SoftwareUpdateUrl"].Value = new Uri(server.Server.BaseAddress, "update/MadLinkDataUpdater.xml").ToString();
             var logger = new Logger(Path.Combine(TestEnvironment.DataPath, Guid.NewGuid().ToString("N"), "Log.sqlite"));
             var form = new MainForm(logger);
-            Assert.NotEqual(IntPtr.Zero, form.Handle);
+            Assert.True(!hasHandle || form.Handle != IntPtr.Zero);
             var installer = new MadLinkDataUpdaterInstaller(form, logger);
             // The test runner's domain has no entry assembly; and no legacy uninstall from a test.
             Member(Member(installer, "_programUpdater"), "_assembly", typeof(Program).Assembly);
@@ -79,6 +79,24 @@ namespace MadLinkDataUpdater.Tests
             var ranLog = Path.ChangeExtension(launch.ProgramUpdateInfo.InstallerPath, ".log");
             for (var i = 0; i < 100 && !File.Exists(ranLog); i++) Thread.Sleep(100);
             Assert.Contains("SampleInstaller ran", File.ReadAllText(ranLog));
+        }
+
+        [Fact]
+        public void CheckForUpgrade_FromAnotherThread_BeforeTheMainFormHasAHandle_RaisesLaunchOnTheFormsThread()
+        {
+            // As the start-up thread and the upgrade timer call it before the window is first shown.
+            int? launchThreadId = null;
+            using (var server = new StandInServer(CreateData(true, "99.3")))
+            {
+                var installer = CreateInstaller(server, (o, e) => launchThreadId = Thread.CurrentThread.ManagedThreadId, false);
+                new Thread(installer.CheckForUpgrade) { IsBackground = true }.Start();
+                for (var i = 0; i < 500 && launchThreadId == null; i++, Thread.Sleep(20))
+                {
+                    Application.DoEvents();
+                }
+            }
+
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, launchThreadId);
         }
 
         [Fact]
