@@ -121,44 +121,50 @@ namespace MadLinkDataUpdater
                 _isCheckingProgramStatus = true;
             }
 
-            _logger.WriteEvent("Updating config and checking status.");
-
-            // Free disk space is checked before anything else, because a low drive ends the
-            // process here.
-            EnsureHardDriveSpace();
-
-            // Once a machine ID has been confirmed or replaced, the server is not asked again
-            // while this process runs. A failed check returns false and is retried on the next
-            // check.
-            if (!_hasValidMachineId)
+            // The flag is cleared even when a step throws, so later checks still run.
+            try
             {
-                _hasValidMachineId = ValidateMachineId();
+                _logger.WriteEvent("Updating config and checking status.");
+
+                // Free disk space is checked before anything else, because a low drive ends the
+                // process here.
+                EnsureHardDriveSpace();
+
+                // Once a machine ID has been confirmed or replaced, the server is not asked again
+                // while this process runs. A failed check returns false and is retried on the next
+                // check.
+                if (!_hasValidMachineId)
+                {
+                    _hasValidMachineId = ValidateMachineId();
+                }
+
+                // Stale users are deleted before the self-uninstall check, so the user count there
+                // already excludes them and _lastUserLogonDate is fresh.
+                DeleteStaleUsers();
+
+                // When the server cannot be reached this is a default configuration, so the intervals
+                // and uninstall fields below take their default values.
+                var configuration = GetProgramConfiguration();
+                if (_installer.UpdateInterval != configuration.UpdateCheckInterval)
+                {
+                    _installer.UpdateInterval = configuration.UpdateCheckInterval;
+                }
+
+                // Changing the timer interval also changes the too-recent window tested above.
+                if (TimeSpan.FromMilliseconds(_programConfigurationUpdateTimer.Interval) != configuration.StatusCheckInterval)
+                {
+                    _programConfigurationUpdateTimer.Interval = configuration.StatusCheckInterval.TotalMilliseconds;
+                }
+
+                CheckMadLinkUninstallStatus();
+                CheckSelfUninstallStatus(configuration);
             }
-
-            // Stale users are deleted before the self-uninstall check, so the user count there
-            // already excludes them and _lastUserLogonDate is fresh.
-            DeleteStaleUsers();
-
-            // When the server cannot be reached this is a default configuration, so the intervals
-            // and uninstall fields below take their default values.
-            var configuration = GetProgramConfiguration();
-            if (_installer.UpdateInterval != configuration.UpdateCheckInterval)
+            finally
             {
-                _installer.UpdateInterval = configuration.UpdateCheckInterval;
-            }
-
-            // Changing the timer interval also changes the too-recent window tested above.
-            if (TimeSpan.FromMilliseconds(_programConfigurationUpdateTimer.Interval) != configuration.StatusCheckInterval)
-            {
-                _programConfigurationUpdateTimer.Interval = configuration.StatusCheckInterval.TotalMilliseconds;
-            }
-
-            CheckMadLinkUninstallStatus();
-            CheckSelfUninstallStatus(configuration);
-
-            lock (_isCheckingProgramStatusLock)
-            {
-                _isCheckingProgramStatus = false;
+                lock (_isCheckingProgramStatusLock)
+                {
+                    _isCheckingProgramStatus = false;
+                }
             }
 
             lock (_programStatusCheckedOnLock)

@@ -62,6 +62,21 @@ namespace MadLinkDataUpdater.Tests
         }
 
         [Fact]
+        public void Check_RunsAgainAfterAStepThrew()
+        {
+            using var server = new StandInServer(new XElement("MadLinkServer"));
+            using var run = StartWithUsers();
+            var collect = run.Logger.CollectEventInfoCallback;
+            run.Logger.CollectEventInfoCallback = e => collect(e.EventText == "Updating config and checking status." ? throw new IOException() : e);
+            Assert.Throws<IOException>(() => run.CheckStatus());
+
+            run.Logger.CollectEventInfoCallback = collect;
+            SetUsers(8);
+            run.CheckStatus();
+            Assert.Empty(new UserRepository().SelectUsers());
+        }
+
+        [Fact]
         public void Check_AppliesTheServersIntervals_ButATimerCheckSoonAfterAnotherIsSkipped()
         {
             using var server = new StandInServer(new XElement("MadLinkServer"));
