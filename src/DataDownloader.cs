@@ -659,8 +659,10 @@ namespace MadLinkDataUpdater
 
       // The timer is stopped so the forced download does not run alongside a timer pass. It is
       // restarted afterwards even if the download logged failures.
+      _isDownloading = true;
       _dataDownloadTimer.Stop();
       UpdateLocalDatabase(true);
+      _isDownloading = false;
       StartDataDownloadTimer();
       return true;
     }
@@ -947,7 +949,9 @@ namespace MadLinkDataUpdater
     {
       if (!_isActiveUserSession)
       {
-        // only download data when there is a session user
+        // only download data when there is a session user; the timer keeps ticking so downloads
+        // resume with the session
+        ((Timer)sender).Start();
         return;
       }
 
@@ -1008,11 +1012,16 @@ namespace MadLinkDataUpdater
       var stopContinueResume = _isActiveUserSession ? oldIsActiveUserSession == _isActiveUserSession ? "continue" : "resume" : "stop";
       _logger.WriteEvent($"Session switch: {e.Reason}. Data downloads will {stopContinueResume}.");
 
-      if (_isActiveUserSession)
+      if (_isActiveUserSession && !_isDownloading)
       {
         // Every switch that leaves the session active starts a non-forced update on the event
-        // thread, including reasons not listed above. This can overlap a timer pass.
+        // thread, including reasons not listed above, unless a timer pass or forced download is
+        // running. Like a forced download, it sets the busy flag and stops the timer meanwhile.
+        _isDownloading = true;
+        _dataDownloadTimer.Stop();
         UpdateLocalDatabase(false);
+        _isDownloading = false;
+        StartDataDownloadTimer();
       }
     }
   }

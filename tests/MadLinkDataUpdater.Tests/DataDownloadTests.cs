@@ -10,6 +10,7 @@ using System.Xml.Linq;
 using DrameMex.MadLink.Client.Infrastructure.Repository;
 using DrameMex.MadLink.Client.Infrastructure.SupportingTypes;
 using DrameMex.Wcf.Common;
+using Microsoft.Win32;
 using Xunit;
 
 namespace MadLinkDataUpdater.Tests
@@ -114,6 +115,38 @@ namespace MadLinkDataUpdater.Tests
             _log.Clear();
             RunTimedActions(downloader, 0);
             Assert.Contains("Downloaded 3 Item rows.", _log);
+        }
+
+        [Fact]
+        public void SessionSwitch_ALockKeepsTheTimerTicking_AndAnUnlockDownloadsUnlessADownloadRuns()
+        {
+            using var server = new StandInServer(_data);
+            using var downloader = CreateDownloader(1);
+            var timer = (System.Timers.Timer)typeof(DataDownloader).GetField("_dataDownloadTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(downloader);
+            void Invoke(string method, object sender, EventArgs e) => typeof(DataDownloader).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(downloader, new[] { sender, e });
+            void Switch(SessionSwitchReason reason) => Invoke("SystemEvents_SessionSwitch", null, new SessionSwitchEventArgs(reason));
+
+            Switch(SessionSwitchReason.SessionLock);
+            Invoke("DataDownloadTimer_Elapsed", timer, null);
+            Assert.True(timer.Enabled);
+
+            // The user unlocks while Download All Data runs.
+            var unlocked = false;
+            _logger.CollectEventInfoCallback = e =>
+            {
+                _log.Add(e.EventText);
+                if (e.EventText == "Downloaded 3 Item rows." && !unlocked)
+                {
+                    unlocked = true;
+                    Switch(SessionSwitchReason.SessionUnlock);
+                }
+            };
+            Assert.True(downloader.UpdateLocalDatabase());
+            Assert.Single(_log, "Built 3 ItemSearch rows.");
+
+            Switch(SessionSwitchReason.SessionUnlock);
+            Assert.Equal(2, _log.Count(line => line == "Built 3 ItemSearch rows."));
+            Assert.True(timer.Enabled);
         }
 
         private DataDownloader CreateDownloader(params int[] userIds)
