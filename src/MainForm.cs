@@ -165,12 +165,13 @@ namespace MadLinkDataUpdater
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            // A user close, including Escape and Close(), only hides the window and keeps the
-            // bounds for reuse. Other close reasons let the form close for real.
+            // A user close, including Escape and Close(), only hides the window and keeps its
+            // normal bounds, also when minimized or maximized, for reuse. Other close reasons let
+            // the form close for real.
             if (e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
-                _windowBounds = this.Bounds;
+                _windowBounds = this.WindowState == FormWindowState.Normal ? this.Bounds : this.RestoreBounds;
                 this.Hide();
             }
 
