@@ -203,7 +203,7 @@ namespace MadLinkDataUpdater
 
             _logger.WriteEvent("Uninstalling MADLink.NET: " + madLinkClientConfiguration.UninstallReason, EventLevel.Warning);
             UninstallMadLinkClient(madLinkClientConfiguration.UninstallReason);
-            Task.Delay(TimeSpan.FromSeconds(5));
+            Task.Delay(TimeSpan.FromSeconds(5)).Wait();
         }
 
         private void CheckSelfUninstallStatus(ProgramInstallConfiguration configuration)
@@ -347,15 +347,15 @@ namespace MadLinkDataUpdater
 
                 if (sqlException.ResultCode == System.Data.SQLite.SQLiteErrorCode.Full)
                 {
-                    message = $"The database or disk is full. You may need to compact the database or free up disk space.{Environment.NewLine}{Environment.NewLine}{sqlException.Message}";
+                    message = "The database or disk is full. You may need to compact the database or free up disk space.";
                 }
                 else if (sqlException.ResultCode == System.Data.SQLite.SQLiteErrorCode.IoErr)
                 {
-                    message = $"The database encountered an I/O error. You may need to recreate the database.{Environment.NewLine}{Environment.NewLine}{sqlException.Message}";
+                    message = "The database encountered an I/O error. You may need to recreate the database.";
                 }
                 else if (sqlException.ResultCode == System.Data.SQLite.SQLiteErrorCode.Corrupt)
                 {
-                    message = $"The database is corrupt. Call support to recreate it.{Environment.NewLine}{Environment.NewLine}{sqlException.Message}";
+                    message = "The database is corrupt. Call support to recreate it.";
                 }
                 
                 // Any other SQLite result code is shown with the caller's message unchanged.
@@ -704,10 +704,10 @@ namespace MadLinkDataUpdater
             // Only every 50th communication error is logged as Error, so a long outage does not
             // flood the error log. For example, errors 50 and 100 are Errors and the rest are
             // Informational.
-            Interlocked.Increment(ref _communicationExceptionCount);
-            var logAsError = _communicationExceptionCount % 50 == 0;
+            var count = Interlocked.Increment(ref _communicationExceptionCount);
+            var logAsError = count % 50 == 0;
             // The count is shared by all instances and only ever grows while the process runs.
-            var errorMessage = $"{message} ({_communicationExceptionCount} communication error{(_communicationExceptionCount == 1 ? null : "s")})";
+            var errorMessage = $"{message} ({count} communication error{(count == 1 ? null : "s")})";
             logger.WriteEvent(errorMessage, ex, logAsError ? EventLevel.Error : EventLevel.Informational);
         }
 

@@ -12,6 +12,7 @@ namespace MadLinkDataUpdater
 	class SystemInformationUpdater: IDisposable
 	{
 		private bool _isSavingSystemInfo;
+		private readonly object _isSavingSystemInfoLock = new object();
 		private readonly Logger _logger;
 		private readonly Timer _systemInfoUpdateTimer;
 		
@@ -34,13 +35,16 @@ namespace MadLinkDataUpdater
 		
 		public void SaveCustomerSystemInformation()
 		{
-			// Keeps a timer callback and a manual call from overlapping. The flag is a plain bool,
-			// so two threads can both pass this check at the same time.
-			if (_isSavingSystemInfo)
+			// Keeps a timer callback and a manual call from overlapping. The flag is tested and set
+			// under the lock, so only one thread passes.
+			lock (_isSavingSystemInfoLock)
 			{
-				return;
+				if (_isSavingSystemInfo)
+				{
+					return;
+				}
+				_isSavingSystemInfo = true;
 			}
-			_isSavingSystemInfo = true;
 			
 			_logger.WriteEvent("Gathering system information.");
 			try
