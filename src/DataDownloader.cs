@@ -83,14 +83,14 @@ namespace MadLinkDataUpdater
         {
           // The machine id is sent so the service can decide per machine whether downloads are
           // allowed.
-          var b = dataDownloadClient.ClientChannel.CanDownloadData(_logger.MachineId);
+          var isDownloadAllowed = dataDownloadClient.ClientChannel.CanDownloadData(_logger.MachineId);
 
-          if (!b)
+          if (!isDownloadAllowed)
           {
             _logger.WriteEvent($"{downloadTypeLogDisplay} download is not allowed at this time.");
           }
 
-          return b;
+          return isDownloadAllowed;
         }
       }
       catch (MessageSecurityException securityException)
@@ -175,14 +175,14 @@ namespace MadLinkDataUpdater
       tasks.Add(updateCostsAction);
       currentActionOffset = currentActionOffset + 2;
 
-      var updateDrugRestrictionTimedAciton = new TimedAction
+      var updateDrugRestrictionTimedAction = new TimedAction
       {
         ActionCallback = UpdateDrugRestrictionListInternal,
         FirstRunInterval = TimeSpan.FromMinutes(currentActionOffset),
         Interval = ServiceConfiguration.DrugRestrictionUpdateInterval
       };
 
-      tasks.Add(updateDrugRestrictionTimedAciton);
+      tasks.Add(updateDrugRestrictionTimedAction);
       currentActionOffset = currentActionOffset + 2;
 
       var updateQuantityOnHandTimedAction = new TimedAction
@@ -195,14 +195,14 @@ namespace MadLinkDataUpdater
       tasks.Add(updateQuantityOnHandTimedAction);
       currentActionOffset = currentActionOffset + 2;
 
-      var updateWeCareTimedAciton = new TimedAction
+      var updateWeCareTimedAction = new TimedAction
       {
         ActionCallback = UpdateWeCareItems,
         FirstRunInterval = TimeSpan.FromMinutes(currentActionOffset),
         Interval = ServiceConfiguration.WeCareItemUpdateInterval
       };
 
-      tasks.Add(updateWeCareTimedAciton);
+      tasks.Add(updateWeCareTimedAction);
 
       return tasks;
     }
@@ -714,7 +714,7 @@ namespace MadLinkDataUpdater
           return;
         }
 
-        var updateCostsProgress = new Progress<string>(s =>
+        var updateQuantityOnHandProgress = new Progress<string>(s =>
         {
           _logger.WriteEvent(s);
         });
@@ -725,8 +725,8 @@ namespace MadLinkDataUpdater
           DataDownloaderService dataService = new DataDownloaderService(user);
           // Account quantities are updated before item quantities with one client. A communication
           // failure in either stops both.
-          dataService.UpdateAccountQuantityOnHand(updateCostsProgress);
-          dataService.UpdateItemQuantityOnHand(updateCostsProgress);
+          dataService.UpdateAccountQuantityOnHand(updateQuantityOnHandProgress);
+          dataService.UpdateItemQuantityOnHand(updateQuantityOnHandProgress);
         }
         catch (MessageSecurityException securityException)
         {
