@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Torridex.CustomConfiguration;
-using DrameMex.Answer.Logging;
 using DrameMex.Answer.Logging.Client.Submission;
 using DrameMex.MadLink.Client.Infrastructure.Interfaces;
 using DrameMex.MadLink.Client.Infrastructure.Repository;
@@ -694,8 +693,8 @@ namespace MadLinkDataUpdater
         public static void LogCommunicationException(Logger logger, String message, Exception ex)
         {
             // A blocked machine is logged at Informational level and is not counted.
-            var ioException = ex as FaultException<MadLinkFault>;
-            if (ioException?.Detail.IsMachineBlocked == true)
+            var faultException = ex as FaultException<MadLinkFault>;
+            if (faultException?.Detail.IsMachineBlocked == true)
             {
                 logger.WriteEvent($"Server access is blocked: {message}", ex, EventLevel.Informational);
                 return;
@@ -860,11 +859,9 @@ namespace MadLinkDataUpdater
 
         private void LogEventSubmitter_ConfigurationUpdated(Object? sender, LogSubmissionEventArgs e)
         {
-            // The sender is cast to LogEventSubmitter, and the logger must be a LogWriter for
-            // these settings to apply.
-            var dispatcher = (LogEventSubmitter)sender;
-            ((LogWriter)_logger).IsEnabled = dispatcher.Configuration.IsLoggingEnabled;
-            ((LogWriter)_logger).EventLevel = dispatcher.Configuration.EventLevel;
+            var submitter = (LogEventSubmitter)sender;
+            _logger.IsEnabled = submitter.Configuration.IsLoggingEnabled;
+            _logger.EventLevel = submitter.Configuration.EventLevel;
             _logger.WriteEvent(e.Message);
         }
 
