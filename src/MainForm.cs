@@ -260,7 +260,7 @@ namespace MadLinkDataUpdater
 
         private async void MnuFileDownloadAllData_Click(object sender, EventArgs e)
         {
-            await (System.Threading.Tasks.Task.Run(() => MadLinkUpdater.CurrentContext.DownloadData()) ?? Task.CompletedTask);
+            await Task.Run(() => MadLinkUpdater.CurrentContext.DownloadData());
         }
 
         private void MnuFileExit_Click(object sender, EventArgs e)
