@@ -12,7 +12,6 @@ using DrameMex.MadLink.Client.Infrastructure.Services;
 using DrameMex.MadLink.Client.Infrastructure.SupportingTypes;
 using DrameMex.MadLink.Core.SupportingTypes;
 using DrameMex.ProgramUpdater;
-using TimeoutException = System.TimeoutException;
 
 namespace MadLinkDataUpdater
 {
