@@ -48,6 +48,7 @@ namespace MadLinkDataUpdater
         private readonly System.Timers.Timer _programConfigurationUpdateTimer;
         private DateTime _programStatusCheckedOn;
         private const Int32 UserLoginMaxDays = 7;
+        private readonly SynchronizationContext _synchronizationContext;
         private readonly SystemInformationUpdater _systemInformationUpdater;
         private readonly IUserRepository _userRepository;
         public const String MadLinkProgramName = "MADLink.NET";
@@ -58,6 +59,8 @@ namespace MadLinkDataUpdater
             CurrentContext = this;
 
             _mainForm = new MainForm(logger);
+            // The main form's creation installs the window thread's context that balloons go through.
+            _synchronizationContext = SynchronizationContext.Current;
             _mainForm.CheckStatusCallback = CheckProgramStatusFromMainForm;
             _logger = logger;
             _logger.CollectExceptionCallback = CollectLoggedException;
@@ -389,8 +392,9 @@ namespace MadLinkDataUpdater
 
         public void DisplayBalloonTipMessage(String message, ToolTipIcon toolTipIcon = ToolTipIcon.Info)
         {
-            _notifyIcon.ShowBalloonTip((Int32) TimeSpan.FromSeconds(10).TotalMilliseconds,
-                Application.ProductName, message, toolTipIcon);
+            // Shown on the window thread whichever thread reports, so Mono paints and closes it.
+            _synchronizationContext.Post(state => _notifyIcon.ShowBalloonTip((Int32) TimeSpan.FromSeconds(10).TotalMilliseconds,
+                Application.ProductName, message, toolTipIcon), null);
         }
 
         /// <summary>

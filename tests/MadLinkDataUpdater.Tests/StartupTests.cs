@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using DrameMex.MadLink.Client.Infrastructure.Repository;
 using DrameMex.MadLink.Client.Infrastructure.SupportingTypes;
+using DrameMex.MadLink.Client.Infrastructure.SupportingTypes.Import;
 using DrameMex.Wcf.Common;
 using Xunit;
 
@@ -47,6 +48,20 @@ namespace MadLinkDataUpdater.Tests
             using var run = new UpdaterRun();
             Assert.True(UpdaterRun.WaitUntil(() => run.HasEvent("Failed to check if program upgrade is allowed. (")));
             Assert.True(run.HasEvent("Failed to get program configuration."));
+        }
+
+        [Fact]
+        public void AnImportErrorLoggedOnAnotherThread_ShowsABalloonThatClosesItself()
+        {
+            new StandInServer(new XElement("MadLinkServer")).Dispose();
+            using var run = new UpdaterRun();
+            var import = new Thread(() => run.Logger.WriteEvent("Failed to import the order file bad.txt.", new InvalidImportException("bad.txt, line 1: no item"), EventLevel.Error));
+            import.Start();
+            import.Join();
+            // Mono's balloon is a form of its own, closed by a timer of the thread that made it.
+            Func<bool> isBalloonOpen = () => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "BalloonWindow");
+            Assert.True(UpdaterRun.WaitUntil(isBalloonOpen));
+            Assert.True(UpdaterRun.WaitUntil(() => !isBalloonOpen()));
         }
     }
 

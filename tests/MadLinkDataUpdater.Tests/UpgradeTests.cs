@@ -109,6 +109,7 @@ namespace MadLinkDataUpdater.Tests
             var balloons = 0;
             notifyIcon.BalloonTipShown += (o, e) => balloons++;
             Member(updater, "_notifyIcon", notifyIcon);
+            Member(updater, "_synchronizationContext", new WindowsFormsSynchronizationContext());
             typeof(MadLinkUpdater).GetProperty(nameof(MadLinkUpdater.CurrentContext)).SetValue(null, updater);
 
             using (var server = new StandInServer(CreateData(true, "99.2", "Missing.exe")))
@@ -117,7 +118,7 @@ namespace MadLinkDataUpdater.Tests
             }
 
             Assert.Equal("Failed to download program update.", LogTexts.Last());
-            Assert.Equal(1, balloons);
+            Assert.True(UpdaterRun.WaitUntil(() => balloons == 1));
         }
 
         [Fact]
